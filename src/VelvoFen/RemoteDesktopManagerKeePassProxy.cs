@@ -157,12 +157,12 @@ namespace VelvoFen
 				return path;
 			}
 
-			if(path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+			if(path.EndsWith("\\"))
 			{
 				return path + entry;
 			}
 			
-			return path + Path.DirectorySeparatorChar + entry;
+			return path + "\\" + entry;
 		}
 
 		private static string Normalize(string value)
