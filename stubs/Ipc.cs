@@ -31,7 +31,7 @@ namespace Devolutions.Ipc.Server
 		public bool CurrentUserOnly { get; }
 	}
 
-	public interface ILocalIpcServer<T>
+	public interface ILocalIpcServer<T> : IDisposable
 	{
 		IEnumerable<object> Clients { get; }
 	}
@@ -62,6 +62,8 @@ namespace Devolutions.Ipc.Server
 
 		private readonly NamedPipeIpcServerOptions options;
 
+		private NamedPipeServerStream listening;
+
 		public NamedPipeIpcServer(T service, NamedPipeIpcServerOptions options)
 		{
 			this.service = service;
@@ -78,7 +80,7 @@ namespace Devolutions.Ipc.Server
 				{
 				}
 			}
-			var pipe = CreatePipe();
+			var pipe = listening = CreatePipe();
 			if (!options.CurrentUserOnly)
 			{
 				// Mono's pipe is a Unix socket made 0755: other users may connect once it is writable.
@@ -98,6 +100,12 @@ namespace Devolutions.Ipc.Server
 			}
 		}
 
+		// Stops listening; clients already connected are served until they leave.
+		public void Dispose()
+		{
+			listening.Dispose();
+		}
+
 		private NamedPipeServerStream CreatePipe()
 		{
 			// 0x20000000 is PipeOptions.CurrentUserOnly, which the net48 reference assemblies lack.
@@ -107,12 +115,19 @@ namespace Devolutions.Ipc.Server
 
 		private void Listen(NamedPipeServerStream pipe)
 		{
-			while (true)
+			try
 			{
-				pipe.WaitForConnection();
-				var client = pipe;
-				new Thread(() => Serve(client)) { IsBackground = true }.Start();
-				pipe = CreatePipe();
+				while (true)
+				{
+					pipe.WaitForConnection();
+					var client = pipe;
+					new Thread(() => Serve(client)) { IsBackground = true }.Start();
+					listening = pipe = CreatePipe();
+				}
+			}
+			catch (ObjectDisposedException)
+			{
+				// Disposed: stop listening.
 			}
 		}
 

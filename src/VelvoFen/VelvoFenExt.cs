@@ -63,16 +63,21 @@ namespace VelvoFen
 
 		public override void Terminate()
 		{
+			server?.Dispose();
 			server = null;
+			proxy?.Dispose();
 		}
 
 		private void Logger_OnLog(LogEntry entry)
 		{            
-            recentLogEntries.Enqueue(entry);
-            
-            while (recentLogEntries.Count > maxRecentLogs)
+			lock (recentLogEntries)
 			{
-				recentLogEntries.Dequeue();
+				recentLogEntries.Enqueue(entry);
+
+				while (recentLogEntries.Count > maxRecentLogs)
+				{
+					recentLogEntries.Dequeue();
+				}
 			}
 		}
 
@@ -101,12 +106,15 @@ namespace VelvoFen
         
         private string GetLogs()
 		{
-			if (recentLogEntries.Count == 0)
+			lock (recentLogEntries)
 			{
-				return "No Logs available";
-			}
+				if (recentLogEntries.Count == 0)
+				{
+					return "No Logs available";
+				}
 
-			return string.Join(Environment.NewLine, recentLogEntries.Select(e => e.ToDisplayString()));
+				return string.Join(Environment.NewLine, recentLogEntries.Select(e => e.ToDisplayString()));
+			}
 		}
 	}
 }
