@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using KeePassLib.Serialization;
-using System.IO;
 
 namespace VelvoFen
 {
