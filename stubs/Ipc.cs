@@ -80,13 +80,13 @@ namespace Devolutions.Ipc.Server
 				{
 				}
 			}
-			var pipe = listening = CreatePipe();
+			listening = CreatePipe();
 			if (!options.CurrentUserOnly)
 			{
 				// Mono's pipe is a Unix socket made 0755: other users may connect once it is writable.
 				IpcServerFactory.chmod(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + options.PipeName), Convert.ToInt32("777", 8));
 			}
-			new Thread(() => Listen(pipe)) { IsBackground = true }.Start();
+			new Thread(Listen) { IsBackground = true }.Start();
 		}
 
 		public IEnumerable<object> Clients
@@ -113,16 +113,16 @@ namespace Devolutions.Ipc.Server
 			return new NamedPipeServerStream(options.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, pipeOptions);
 		}
 
-		private void Listen(NamedPipeServerStream pipe)
+		private void Listen()
 		{
 			try
 			{
 				while (true)
 				{
-					pipe.WaitForConnection();
-					var client = pipe;
+					var client = listening;
+					client.WaitForConnection();
 					new Thread(() => Serve(client)) { IsBackground = true }.Start();
-					listening = pipe = CreatePipe();
+					listening = CreatePipe();
 				}
 			}
 			catch (ObjectDisposedException)
